@@ -1,0 +1,120 @@
+using System.Globalization;
+using System.Text.Json.Nodes;
+namespace QuameTra.Core;
+
+/// Oznámení, jak ho vrací server. Data jsou u každého typu jiná, proto se drží
+/// jako uzel JSON.
+public sealed record Notice(string Id, string Type, string From, string FromUsername,
+    DateTimeOffset At, JsonObject Data, bool Seen, bool Read)
+{
+    /// Typy oznámení, s nimiž klient zachází zvlášť.
+    public const string FriendRequest = "friend.request", ChatMessage = "chat.message";
+
+    public static Notice? Of(JsonObject o)
+    {
+        // Both fields must be non-empty; otherwise the whole notice is dropped.
+        string? id = FriendsList.Str(o, "id"), type = FriendsList.Str(o, "type");
+        // An unparsable time becomes DateTimeOffset.MinValue, and seen or read default to false
+        // unless the value is a true boolean.
+        return id is not { Length: > 0 } || type is not { Length: > 0 } ? null
+            : new Notice(id, type, FriendsList.Str(o, "from"), FriendsList.Str(o, "fromUsername"),
+                DateTimeOffset.TryParse(FriendsList.Str(o, "at"), CultureInfo.InvariantCulture,
+                    DateTimeStyles.AssumeUniversal, out var at) ? at : DateTimeOffset.MinValue,
+                o["data"] as JsonObject ?? new(), (o["seen"] as JsonValue)?.TryGetValue<bool>(out var seen) == true && seen,
+                (o["read"] as JsonValue)?.TryGetValue<bool>(out var read) == true && read);
+    }
+
+    /// Textový klíč typu oznámení, s tečkami nahrazenými podtržítky.
+    public string TextKey => "notice." + Type.Replace('.', '_');
+}
+
+/// Oznámení v paměti: přijatá, označená jako viděná či přečtená a už ukázaná
+/// jako toast.
+public sealed class NoticeInbox
+{
+    /// Kolik nejnovějších oznámení paměť drží.
+    public const int Kept = 200;
+
+    private readonly List<Notice> _notices = [];
+    /// <summary>
+    /// IDs already shown as a toast; unlike the list, this set is never trimmed.
+    /// </summary>
+    private readonly HashSet<string> _toasted = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// When false, ToToast returns nothing and records nothing as toasted.
+    /// </summary>
+    public bool Toasts { get; set; } = true;
+
+    /// Identifikátor posledního přijatého oznámení; bez oznámení null.
+    public string? LastId => _notices.Count == 0 ? null : _notices[^1].Id;
+
+    /// Přijatá oznámení, od nejnovějšího.
+    public IReadOnlyList<Notice> Newest => [.. _notices.AsEnumerable().Reverse()];
+
+    /// <summary>
+    /// Counts over the kept list only, so at most Kept notices are unread.
+    /// </summary>
+    public int Unread => _notices.Count(n => !n.Read);
+
+    /// Oznámení z odpovědi serveru (pole «notices»).
+    public static IReadOnlyList<Notice> Parse(JsonObject? answer)
+    {
+        if (answer?["notices"] is not JsonArray all)
+        {
+            return [];
+        }
+        // Notices that Notice.Of rejects are skipped without error.
+        return [.. all.OfType<JsonObject>().Select(Notice.Of).OfType<Notice>()];
+    }
+
+    /// Přidá oznámení na konec, nebo nahradí to se stejným identifikátorem;
+    /// nad Kept zahodí nejstarší.
+    public void Take(IEnumerable<Notice> notices)
+    {
+        foreach (Notice n in notices)
+        {
+            // A replacement keeps the old position, so a re-sent notice does not move to the
+            // newest end.
+            int i = _notices.FindIndex(x => x.Id == n.Id);
+            if (i >= 0) _notices[i] = n; else _notices.Add(n);
+        }
+        if (_notices.Count > Kept)
+        {
+            // Trimming after the loop removes from the front, which holds the oldest arrivals;
+            // with 205 kept it drops the first 5.
+            _notices.RemoveRange(0, _notices.Count - Kept);
+        }
+    }
+
+    /// Označí oznámení s danými identifikátory jako viděná, s read i jako přečtená.
+    public void Mark(IEnumerable<string> ids, bool read)
+    {
+        // Unknown IDs are ignored; with read false, Read keeps its previous value.
+        HashSet<string> set = ids.ToHashSet(StringComparer.Ordinal);
+        for (int i = 0; i < _notices.Count; i++)
+        {
+            if (!set.Contains(_notices[i].Id)) continue;
+            _notices[i] = read ? _notices[i] with { Seen = true, Read = true }
+                               : _notices[i] with { Seen = true };
+        }
+    }
+
+    /// Neviděná oznámení, která se ještě neukázala jako toast; zprávy od osoby
+    /// s otevřeným chatem se vynechají.
+    public IReadOnlyList<Notice> ToToast(string? openChat)
+    {
+        // Materialised before marking, so the returned notices are exactly those newly recorded
+        // below.
+        List<Notice> fresh = _notices.Where(n =>
+            Toasts && !n.Seen && !_toasted.Contains(n.Id)
+            && (n.Type != Notice.ChatMessage || openChat is null || n.From != openChat)).ToList();
+        foreach (Notice n in fresh)
+        {
+            // Once recorded, a notice never toasts again, even after being replaced by a later
+            // copy with the same ID.
+            _toasted.Add(n.Id);
+        }
+        return fresh;
+    }
+}
