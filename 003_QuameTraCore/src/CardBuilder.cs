@@ -60,7 +60,7 @@ public static class CardBuilder
             copies.Add(new CopyState("steam", true,
                                      steam!.BuildId.ToString(System.Globalization.CultureInfo.InvariantCulture),
                                      false, steam.NeedsUpdate));
-            buttons.Add(steam.NeedsUpdate ? CardButton.SteamOpenUpdate : CardButton.SteamPlay);
+            buttons.Add(steam.NeedsUpdate ? CardButton.SteamUpdating : CardButton.SteamOpen);
         }
 
         // Acquisition buttons only when nothing is installed, so an owned game never also offers
@@ -71,8 +71,8 @@ public static class CardBuilder
             // button instead of the store page.
             bool openToAll = game.Install == "open";
             if (game.Site is not null)  buttons.Add(openToAll || hasEntitlement ? CardButton.Install
-                                                                                : CardButton.RequestAccess);
-            if (game.Steam is not null) buttons.Add(openToAll ? CardButton.SteamPlay : CardButton.SteamStore);
+                                                                                : CardButton.Buy);
+            if (game.Steam is not null) buttons.Add(openToAll ? CardButton.SteamOpen : CardButton.SteamBuy);
         }
 
         // No Steam channel yet — a dead control that says why.

@@ -56,6 +56,10 @@ public sealed class CatalogClient
 
     public CatalogPolicy Policy => _policy;
 
+    /// <summary>Whether <paramref name="url"/> is an https page the policy lets the catalog point at,
+    /// the hosts its icons are checked against.</summary>
+    public static bool Covered(string url, CatalogPolicy policy) => CatalogPolicy.IsAllowedHttps(url, policy.PageHosts);
+
     /// <summary>Why the persisted trust file was refused, for the UI to say so once. Null
     /// when it loaded or none existed.</summary>
     public string? TrustProblem { get; private set; }
@@ -82,7 +86,7 @@ public sealed class CatalogClient
         var e = Envelopes.Parse(bytes);
         // The trust file must open with an initial root key; a key carried inside it cannot vouch
         // for itself.
-        if (e is null || !_initial.TryOpen(e, DocType.Trust, out _))
+        if (e is null || !_initial.TryOpen(e, DocType.Keys, out _))
             return FailClosed("trust.json is not signed by a root key", null);
 
         // A rotation that is refused falls back to the initial anchor rather than failing.
@@ -154,12 +158,12 @@ public sealed class CatalogClient
 
             // Both succeeded: the files mean exactly these bytes now, so neither believes
             // the other's previous snapshot.
-            IO.AtomicFile.Write(CatalogPath, catalogBytes);
+            AtomicFile.WriteAllBytes(CatalogPath, catalogBytes);
             // Catalog is already written here; if news fails, the cache pairs the new catalog with
             // the old news, which Cached re-verifies on its own.
-            try { IO.AtomicFile.Write(NewsPath, newsBytes); }
+            try { AtomicFile.WriteAllBytes(NewsPath, newsBytes); }
             catch (IOException ex)
-            { _log.Error("catalog.cache.not.persisted", ex); return Cached(); }
+            { _log.Warn("catalog.cache.not.persisted", ex); return Cached(); }
 
             return new CatalogSnapshot(catalog, news, false, _clock());
         }

@@ -46,7 +46,7 @@ public sealed class FriendsStream
             var fed = false;
             // A null response is taken as a failed connect and falls through to the same drop
             // report and backoff as a dropped stream.
-            using var response = await hi.OpenStreamAsync(ct);
+            using var response = await hi.OpenEventsAsync(Path, null, ct);
             if (response is not null)
             {
                 try

@@ -101,7 +101,7 @@ public sealed class GameIcons
                 async () =>
                 {
                     using var timeout = new CancellationTokenSource(hn ?? HttpDocuments.Deadline);
-                    var downloaded = await HttpDocuments.GetCappedAsync(hj, url, MaxIconBytes, timeout.Token);
+                    var downloaded = await HttpDocuments.GetCappedAsync(hj, new Uri(url), timeout.Token, MaxIconBytes);
                     // A fresh download must be a PNG, while revalidation and cached reads also
                     // accept JPEG.
                     if (!IsPng(downloaded))

@@ -55,7 +55,7 @@ public sealed class GameLauncher {
                 PrivateFolders.FoldersOf(g).Where(Directory.Exists).Any(platform.OthersCanWrite)) {
             // Here the full check alone decides: no fast pass, and no file timestamps are
             // rewritten.
-            return IntegrityChecker.Full(g).Clean ? Start(g, game, args) : LaunchResult.NeedsRepair;
+            return IntegrityChecker.Full(g, CancellationToken.None).Clean ? Start(g, game, args) : LaunchResult.NeedsRepair;
         }
         // The fast pass splits problems into missing files, which always need a repair, and
         // damaged ones, which a full check may still clear.
@@ -66,7 +66,7 @@ public sealed class GameLauncher {
         if (integrity.Damaged.Count > 0) {
             // Only the files the fast pass flagged are rechecked in full; any that still fail send
             // the game to repair.
-            if (!IntegrityChecker.Full(g, damaged: integrity.Damaged).Clean) {
+            if (!IntegrityChecker.Full(g, CancellationToken.None, integrity.Damaged).Clean) {
                     return LaunchResult.NeedsRepair;
                 }
             // Paths compare case-insensitively, so a flagged path matches its recorded file

@@ -305,7 +305,7 @@ public sealed class Installer
     {
         var document = await HttpDocuments.GetCappedAsync(
             http, new Uri(release.VersionRoot, Escape(f.Signature)),
-            ct, maxBytes: 16 << 20) ??
+            ct, 16 << 20) ??
                 throw new HttpRequestException($"{f.Signature}: not available");
         if (ManifestVerifier.Sha256Hex(document) != f.SignatureSha256)
             throw new PatchVerificationException($"{f.Signature}: signature file hash mismatch");

@@ -20,16 +20,6 @@ public enum AdoptionRefusal {
     NotThisGame
 }
 
-/// <summary>
-/// These are ordered attempts when booting: start the current build, then try a pending one, then
-/// repair.
-/// </summary>
-public enum BootStep {
-    StartCurrent,
-    TryPending,
-    Repair
-}
-
 public enum CardButton {
     Play,
     Install,
@@ -105,13 +95,4 @@ public enum UninstallOutcome {
     GameRunning,
     Busy,
     SwapPending
-}
-
-public enum UpdateAction {
-    None,
-    Install,
-    Update,
-    Refused,
-    Unreachable,
-    NotPublished
 }

@@ -177,7 +177,7 @@ public static class SetupRunner
         // being reinstalled. In that case the older previous is kept, so a reinstall never makes
         // previous point at itself.
         Pointer.Write(root, new CurrentPointer(version, old?.Current is { } c && c != version
-            ? c : old?.Previous));
+            ? c : old?.Previous, null, 0));
         if (File.Exists(appExe))
         {
             try

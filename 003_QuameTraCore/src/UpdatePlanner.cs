@@ -22,26 +22,6 @@ public enum UpdateAction
 }
 
 /// <summary>
-/// Verified release: where it lives, its parsed manifest and the exact manifest text that was verified.
-/// </summary>
-public sealed record ReleaseInfo(
-    Uri Root,
-    GameManifest Manifest,
-    string RawJson
-);
-
-/// <summary>
-/// The outcome of asking what is installed — never empty: either a plan to act on,
-/// an unreachable verdict, or a named refusal. Distinguishing these lets the UI say
-/// "update refused" differently from "update available" differently from
-/// "nothing to do".
-/// </summary>
-public sealed record UpdatePlan(
-    UpdateAction Action,
-    ReleaseInfo? Release,
-    ManifestVerdict? Verdict);
-
-/// <summary>
 /// Changes-only update planning: compares the installed channel, build and version with
 /// the signed pointer and fetches no manifest once they are identical.
 /// </summary>
@@ -100,7 +80,7 @@ public sealed class UpdatePlanner
         // as a refusal.
         if (pointerBytes is null) return new(UpdateAction.NotPublished, null, null);
         var (verdict, pointer) = ManifestVerifier.VerifyPointer(pointerBytes, _trust, expect, _clock());
-        if (verdict is not ManifestVerdict.Accepted) return Refused(verdict);
+        if (verdict is not ManifestVerdict.Valid) return Refused(verdict);
 
         // All three of channel, build and version must match; a channel switch to the same build
         // still fetches and verifies the other channel's manifest.
@@ -122,7 +102,7 @@ public sealed class UpdatePlanner
         // The verified pointer bytes are passed again so the release is checked against the same
         // pointer that chose this version.
         var (manifestVerdict, _, parsed) = ManifestVerifier.VerifyRelease(pointerBytes, bytes, _trust, expect, _clock());
-        if (manifestVerdict is not ManifestVerdict.Accepted) return Refused(manifestVerdict);
+        if (manifestVerdict is not ManifestVerdict.Valid) return Refused(manifestVerdict);
 
         // Raw bytes kept so later steps see exactly what was verified — round-tripping
         // through the model would not be byte-identical.

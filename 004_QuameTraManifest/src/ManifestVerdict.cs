@@ -15,4 +15,6 @@ public enum ManifestVerdict
     UnsafePath,
     /// <summary>The pointer does not name this manifest by hash.</summary>
     PointerMismatch,
+    /// <summary>The manifest's game, channel, version or build is not its pointer's.</summary>
+    VersionMismatch,
 }

@@ -245,8 +245,8 @@ public sealed class CentralAuth
                 // Signing in uses the email, not the username. The trimmed value is the same one
                 // that registration just accepted.
                 return await SignInWithPasswordAsync(email, password, ct) is null
-                    ? RegisterOutcome.Other
-                    : RegisterOutcome.Success;
+                    ? RegisterOutcome.CreatedSignInFailed
+                    : RegisterOutcome.Created;
             case HttpStatusCode.Conflict when error == "emailTaken":
                 return RegisterOutcome.EmailTaken;
             case HttpStatusCode.Conflict when error == "usernameTaken":
