@@ -1,4 +1,5 @@
 using QuameTra.Manifest;
+using QuameTra.Stubs;
 
 namespace QuameTra.Tests;
 
@@ -8,12 +9,7 @@ public class ManifestTests
     readonly Ed25519Signer _root = Ed25519Signer.Generate("root-1");
     readonly Ed25519Signer _release = Ed25519Signer.Generate("rel-1");
 
-    static byte[] Seal<T>(ISigner signer, DocType type, T document)
-    {
-        var payload = HJson.Serialize(document);
-        return HJson.Serialize(new SignedEnvelope(signer.Kid, Convert.ToBase64String(payload),
-            Convert.ToBase64String(signer.Sign(Envelopes.SignedBytes(type, payload)))));
-    }
+    static byte[] Seal<T>(ISigner signer, DocType type, T document) => Publisher.Seal(signer, type, document);
 
     TrustStore Trust() => new([new TrustedKey(_root.Kid, _root.PublicKey)],
         new TrustState(1, [new TrustedKey(_release.Kid, _release.PublicKey)], []));
