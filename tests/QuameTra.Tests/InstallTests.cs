@@ -80,6 +80,9 @@ public class InstallTests
         Assert.False(File.Exists(w.InstalledPath("data/old.txt")));
         Assert.True(File.Exists(Path.Combine(second.PreviousDir!, "data", "old.txt")));
         Assert.True(IntegrityChecker.Full(second, CancellationToken.None).Clean);
+        new GameLauncher(w.Paths, w.Store, w.Platform).ConfirmHealthy(World.Game.Id);
+        Assert.False(Directory.Exists(second.PreviousDir));
+        Assert.Null(w.Store.Get(World.Game.Id)!.PreviousDir);
 
         // An older build is refused; a library folder inside the launcher's own tree too.
         var older = (await w.PlanAsync(second with { Build = 0 })).Release!;
@@ -182,7 +185,7 @@ public class InstallTests
         finally { SwapJournal.AfterStep.Value = null!; }
         Assert.True(SwapJournal.HasPending(w.Paths, World.Game.Id));
         Assert.Equal("1.0.0", w.Store.Get(World.Game.Id)!.Version);
-        Assert.Equal(LaunchResult.Started, new GameLauncher(w.Paths, w.Store, w.Platform).PlaySite(World.Game));
+        Assert.Empty(w.Installer.ResumePendingSwaps());
         Assert.False(SwapJournal.HasPending(w.Paths, World.Game.Id));
         var record = w.Store.Get(World.Game.Id)!;
         Assert.Equal("2.0.0", record.Version);
