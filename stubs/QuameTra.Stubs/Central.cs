@@ -67,6 +67,12 @@ public sealed class Central
             a.Email.Equals(login, StringComparison.OrdinalIgnoreCase) || a.Username.Equals(login, StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>How many live event streams the account has open.</summary>
+    public int Listeners(string login)
+    {
+        lock (_gate) return Find(login)?.Streams.Count ?? 0;
+    }
+
     /// <summary>The account the "browser" is signed in to, which oauth/authorize answers for.</summary>
     public void SignInBrowser(string login) => _browser = Find(login) ?? throw new ArgumentException(login);
 
@@ -368,7 +374,7 @@ public sealed class Central
         app.MapMethods(pattern, [method], async (HttpContext c) =>
         {
             JsonObject? body = null;
-            if (c.Request.ContentLength > 0) body = await JsonNode.ParseAsync(c.Request.Body) as JsonObject;
+            if (c.Request.HasJsonContentType()) body = await JsonNode.ParseAsync(c.Request.Body) as JsonObject;
             lock (_gate) return Caller(c) is { } me ? handle(c, me, body) : Json(new JsonObject { ["error"] = "unauthorized" }, 401);
         });
     }

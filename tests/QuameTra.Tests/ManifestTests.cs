@@ -116,7 +116,7 @@ public class ManifestTests
         Assert.True(Ids.IsVersion("1.2.0-beta+3"));
         Assert.False(Ids.IsVersion("1.2."));
         Assert.False(Ids.IsVersion("con"));
-        Assert.False(Ids.Game.IsMatch("a"));
+        Assert.DoesNotMatch(Ids.Game, "a");
         Assert.False(Ids.Channels.Contains("Stable"));
     }
 
