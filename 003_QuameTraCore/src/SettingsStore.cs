@@ -7,7 +7,7 @@ public static class Languages
 {
     public const string English = "en";
 
-    public static readonly IReadOnlyList<string> All = ["tr", English, "de"];
+    private static readonly IReadOnlyList<string> All = ["tr", English, "de"];
 
     public static bool IsSupported(string? language) => language is not null && All.Contains(language);
 }
