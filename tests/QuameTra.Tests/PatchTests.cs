@@ -71,7 +71,7 @@ public class PatchTests
         await using var site = await StandIn.StartAsync();
         var (request, fresh) = Lay(site, 2, 6);
         var options = new PatchOptions(MaxParallel: 1);
-        var failing = new Tap((_, send) => send());
+        Tap failing = null!;
         failing = new Tap((_, send) => failing.Requests == 2 ? throw new HttpRequestException("cut") : send());
         using (var cut = failing.Over(site))
             await Assert.ThrowsAsync<HttpRequestException>(() => new PatchEngine(cut, options).BuildAsync(request));
