@@ -15,6 +15,7 @@ var game = new CatalogGame("festa-arranjo", new LocalizedText("Festa Arranjo", "
 var now = DateTimeOffset.UtcNow;
 standIn.Publisher.Catalog(new CatalogDocument(1, now.AddMinutes(-1), [game]));
 standIn.Publisher.Announcements(new AnnouncementsDocument(1, now.AddMinutes(-1), []));
+standIn.Publisher.TrustFile();
 standIn.Publisher.Version("festa-arranjo/", game.Id, "stable", "1.0.0", 1, new Dictionary<string, byte[]>
 {
     ["Festa.exe"] = Encoding.UTF8.GetBytes("echo \"Festa Arranjo 1.0.0 is running ($QUAMETRA_GAME)\"\n"),
@@ -23,7 +24,6 @@ standIn.Publisher.Version("festa-arranjo/", game.Id, "stable", "1.0.0", 1, new D
 
 var platform = new ExamplePlatform(Directory.CreateTempSubdirectory("quametra-example-").FullName);
 var paths = LauncherPaths.Default(platform);
-standIn.Publisher.TrustFile(paths.TrustFile);
 using var http = standIn.Client();
 
 var catalog = new CatalogClient(http, paths, CatalogUrls.Production, () => DateTimeOffset.UtcNow,

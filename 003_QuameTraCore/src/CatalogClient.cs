@@ -147,6 +147,12 @@ public sealed class CatalogClient
     {
         try
         {
+            // The root-signed key list comes first, so the catalog verifies against the rotation
+            // it brings; one that Rotate refuses, or none at all (404), changes nothing.
+            var keysBytes = await Get("trust.json", ct);
+            if (Trust.Rotate(keysBytes, _clock()) is { } rotated)
+            { AtomicFile.WriteAllBytes(_paths.TrustFile, keysBytes); Trust = rotated; }
+
             // Both documents are downloaded before either is verified or written, so a failure in
             // the second leaves both cache files untouched.
             var catalogBytes = await Get("catalog.json", ct);

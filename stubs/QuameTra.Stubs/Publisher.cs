@@ -64,14 +64,14 @@ public sealed class Publisher(string folder)
         return manifest;
     }
 
-    /// <summary>The root-signed key list naming this publisher's release key, as a launcher keeps it.</summary>
-    public void TrustFile(string path, long sequence = 1)
+    /// <summary>Publishes trust.json, the root-signed key list naming this publisher's release key, which
+    /// the launcher fetches beside the catalog and keeps.</summary>
+    public void TrustFile(long sequence = 1)
     {
         var now = DateTimeOffset.UtcNow;
         var list = new KeyList(1, sequence, now.AddHours(-1), now.AddDays(30),
             [new KeyEntry(Release.Kid, Convert.ToBase64String(Release.PublicKey), false)]);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, Seal(Root, DocType.Keys, list));
+        Write("trust.json", Seal(Root, DocType.Keys, list));
     }
 
     public string PathOf(string relative) => Path.Combine(folder, relative.Replace('/', Path.DirectorySeparatorChar));

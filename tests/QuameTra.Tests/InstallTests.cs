@@ -14,28 +14,41 @@ public class InstallTests
     static HttpClient Offline(StandIn site) => new Tap((_, _) => throw new HttpRequestException("offline")).Over(site);
 
     [Fact]
-    public async Task CatalogRefreshesWithTheTrustFileAndFallsBackToTheCache()
+    public async Task CatalogRefreshFetchesTheTrustFileAndFallsBackToTheCache()
     {
         await using var w = await World.StartAsync();
         var now = DateTimeOffset.UtcNow.AddMinutes(-1);
         w.Site.Publisher.Catalog(new CatalogDocument(1, now, [World.Game]));
         w.Site.Publisher.Announcements(new AnnouncementsDocument(1, now, []));
-        w.Site.Publisher.TrustFile(w.Paths.TrustFile);
         var initial = EmbeddedKeys.InitialTrust(w.Site.Publisher.Roots);
         var client = new CatalogClient(w.Http, w.Paths, CatalogUrls.Production, () => DateTimeOffset.UtcNow, initial);
+
+        // A key list no root signed brings no release key: nothing verifies and nothing is written.
+        w.Site.Publisher.Write("trust.json", Publisher.Seal(w.Site.Publisher.Release, DocType.Keys, 1));
+        Assert.Null(await client.RefreshAsync(CancellationToken.None));
+        Assert.False(File.Exists(w.Paths.TrustFile));
+        Assert.False(File.Exists(Path.Combine(w.Paths.CatalogCache, "catalog.json")));
+
+        // The root-signed one is kept, and the catalog verifies against it.
+        w.Site.Publisher.TrustFile();
         var fresh = await client.RefreshAsync(CancellationToken.None);
         Assert.False(fresh!.FromCache);
         Assert.Equal(World.Game.Id, fresh.Catalog.Games.Single().Id);
+        Assert.True(File.Exists(w.Paths.TrustFile));
 
         using var offline = Offline(w.Site);
         var cached = await new CatalogClient(offline, w.Paths, CatalogUrls.Production, () => DateTimeOffset.UtcNow, initial)
             .RefreshAsync(CancellationToken.None);
         Assert.True(cached!.FromCache);
 
-        // Without the trust file no release key is trusted, so not even the cache verifies.
+        // Without the trust file no release key is trusted, so not even the cache verifies, until
+        // the next refresh fetches the key list again.
         client.ResetTrust();
         Assert.False(File.Exists(w.Paths.TrustFile));
         Assert.Null(client.Cached());
+        Assert.False((await client.RefreshAsync(CancellationToken.None))!.FromCache);
+        Assert.True(File.Exists(w.Paths.TrustFile));
+
         // A trust file the initial root did not sign is refused and reported.
         File.WriteAllBytes(w.Paths.TrustFile, Publisher.Seal(w.Site.Publisher.Release, DocType.Keys, 1));
         Assert.NotNull(new CatalogClient(w.Http, w.Paths, CatalogUrls.Production, () => DateTimeOffset.UtcNow, initial).TrustProblem);
