@@ -124,18 +124,17 @@ public sealed class TrustStore
         // list fails the next loop.
         foreach (var k in list.Keys.Where(k => k.Revoked))
         {
-            // Root keys cannot be revoked through a key list.
-            if (_roots.ContainsKey(k.Kid)) return null;
+            // Root keys cannot be revoked through a key list, and a revoked entry's key must
+            // decode like an active one's.
+            if (_roots.ContainsKey(k.Kid) || Decode(k.PublicKey) is not { } gone) return null;
             revoked.Add(k.Kid);
+            // Its bytes are recorded even for a kid this launcher never saw active.
+            if (!Contains(revokedKeys, gone)) revokedKeys.Add(gone);
         }
         foreach (var k in list.Keys.Where(k => !k.Revoked))
         {
             if (_roots.ContainsKey(k.Kid) || revoked.Contains(k.Kid)) return null;
-            if (k.PublicKey is null) return null;
-            byte[] pub;
-            try { pub = Convert.FromBase64String(k.PublicKey); }
-            catch (FormatException) { return null; }
-            if (pub.Length != 32) return null;
+            if (Decode(k.PublicKey) is not { } pub) return null;
             // A known release kid must keep its key bytes; rebinding a kid to new bytes fails the
             // whole list.
             if (_releases.TryGetValue(k.Kid, out var known) &&
@@ -167,6 +166,16 @@ public sealed class TrustStore
             releases.Select(p => new TrustedKey(p.Key, p.Value)).ToList(),
             revoked.ToArray(),
             revokedKeys));
+    }
+
+    /// <summary>A key entry's public key: base64 of exactly 32 bytes, else null.</summary>
+    private static byte[]? Decode(string? publicKey)
+    {
+        if (publicKey is null) return null;
+        byte[] pub;
+        try { pub = Convert.FromBase64String(publicKey); }
+        catch (FormatException) { return null; }
+        return pub.Length == 32 ? pub : null;
     }
 
     private static bool Contains(IEnumerable<byte[]> keys, byte[] key) =>

@@ -364,7 +364,7 @@ public sealed class Central
             return Json(new JsonObject { ["received"] = true });
         });
         app.MapGet("/central/night", () =>
-            Json(new JsonObject { ["open"] = NightFrom is not null, ["from"] = NightFrom?.ToString("O") }));
+            Json(new JsonObject { ["open"] = NightFrom <= DateTimeOffset.UtcNow, ["from"] = NightFrom?.ToString("O") }));
     }
 
     /// <summary>An authenticated route: the caller's account and JSON body, under the state lock.</summary>

@@ -66,6 +66,14 @@ public class ManifestTests
         Assert.Null(rotated.Rotate(Seal(_root, DocType.Keys, Keys(3, Entry(next), Entry(_release))), Now));
         Assert.Null(rotated.Rotate(Seal(_root, DocType.Keys, Keys(3, Entry(next),
             new KeyEntry("rel-9", Convert.ToBase64String(_release.PublicKey), false))), Now));
+
+        // At first contact, bytes revoked under a kid never seen active are kept all the same.
+        var first = new TrustStore([new TrustedKey(_root.Kid, _root.PublicKey)], new TrustState(0, [], []));
+        Assert.Null(first.Rotate(Seal(_root, DocType.Keys, Keys(1, Entry(_release, revoked: true),
+            new KeyEntry("rel-2", Convert.ToBase64String(_release.PublicKey), false))), Now));
+        var fresh = first.Rotate(Seal(_root, DocType.Keys, Keys(1, Entry(_release, revoked: true), Entry(next))), Now)!;
+        Assert.Null(fresh.Rotate(Seal(_root, DocType.Keys, Keys(2, Entry(next),
+            new KeyEntry("rel-9", Convert.ToBase64String(_release.PublicKey), false))), Now));
     }
 
     static CatalogGame Game(string id = "festa-arranjo") => new(id, new LocalizedText("Festa", "Festa"),
