@@ -16,7 +16,8 @@ public class ManifestTests
 
     static KeyList Keys(long sequence, params KeyEntry[] keys) => new(1, sequence, Now.AddDays(-1), Now.AddDays(30), keys);
 
-    static KeyEntry Entry(ISigner s, bool revoked = false) => new(s.Kid, Convert.ToBase64String(s.PublicKey), revoked);
+    static KeyEntry Entry(ISigner s, bool revoked = false, string? kid = null) =>
+        new(kid ?? s.Kid, Convert.ToBase64String(s.PublicKey), revoked);
 
     [Fact]
     public void SignerSavesLoadsAndSignsWhatTheVerifierAccepts()
@@ -64,16 +65,13 @@ public class ManifestTests
         Assert.Null(trust.Rotate(Seal(_root, DocType.Keys, Keys(2, Entry(next))), Now.AddDays(31)));
         // A revoked key may not come back, under its kid or under a new one.
         Assert.Null(rotated.Rotate(Seal(_root, DocType.Keys, Keys(3, Entry(next), Entry(_release))), Now));
-        Assert.Null(rotated.Rotate(Seal(_root, DocType.Keys, Keys(3, Entry(next),
-            new KeyEntry("rel-9", Convert.ToBase64String(_release.PublicKey), false))), Now));
+        Assert.Null(rotated.Rotate(Seal(_root, DocType.Keys, Keys(3, Entry(next), Entry(_release, kid: "rel-9"))), Now));
 
         // At first contact, bytes revoked under a kid never seen active are kept all the same.
         var first = new TrustStore([new TrustedKey(_root.Kid, _root.PublicKey)], new TrustState(0, [], []));
-        Assert.Null(first.Rotate(Seal(_root, DocType.Keys, Keys(1, Entry(_release, revoked: true),
-            new KeyEntry("rel-2", Convert.ToBase64String(_release.PublicKey), false))), Now));
+        Assert.Null(first.Rotate(Seal(_root, DocType.Keys, Keys(1, Entry(_release, revoked: true), Entry(_release, kid: "rel-2"))), Now));
         var fresh = first.Rotate(Seal(_root, DocType.Keys, Keys(1, Entry(_release, revoked: true), Entry(next))), Now)!;
-        Assert.Null(fresh.Rotate(Seal(_root, DocType.Keys, Keys(2, Entry(next),
-            new KeyEntry("rel-9", Convert.ToBase64String(_release.PublicKey), false))), Now));
+        Assert.Null(fresh.Rotate(Seal(_root, DocType.Keys, Keys(2, Entry(next), Entry(_release, kid: "rel-9"))), Now));
     }
 
     static CatalogGame Game(string id = "festa-arranjo") => new(id, new LocalizedText("Festa", "Festa"),
