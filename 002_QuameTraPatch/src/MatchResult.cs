@@ -9,7 +9,7 @@ public sealed record MatchResult(long[] OldOffsets)
 
     /// <summary>Bytes of <paramref name="target"/> covered by matched blocks.</summary>
     public long ReusedBytes(FileSignature target) =>
-        Enumerable.Range(0, OldOffsets.Length).Where(i => OldOffsets[i] >= 0).Sum(i => target.LengthOf(i));
+        Enumerable.Range(0, OldOffsets.Length).Where(i => OldOffsets[i] >= 0).Sum(i => (long)target.LengthOf(i));
 
     /// <summary>Bytes of <paramref name="target"/> that must be downloaded.</summary>
     public long MissingBytes(FileSignature target) => target.Length - ReusedBytes(target);

@@ -159,6 +159,8 @@ public class PatchTests
         var tailInside = BlockMatcher.Match(signature, new MemoryStream([.. target, .. Bytes(10, 5)]));
         Assert.Equal([3], tailInside.Missing);
         Assert.Equal(50, tailInside.MissingBytes(signature));
+        var large = new FileSignature(1 << 20, 3L << 30, [.. Enumerable.Repeat(new BlockHash(0, []), 3 << 10)]);
+        Assert.Equal(3L << 30, new MatchResult(new long[large.BlockCount]).ReusedBytes(large));
     }
 
     [Fact]
