@@ -253,7 +253,8 @@ public sealed partial class BackgroundRuns
             // A missing, negative or non-integer "gameMinutes" gives null. For example, 12.5 or -3
             // both fail.
             return doc.RootElement.ValueKind == JsonValueKind.Object &&
-                doc.RootElement.TryGetProperty("gameMinutes", out var v) && v.TryGetInt64(out var m) && m >= 0
+                doc.RootElement.TryGetProperty("gameMinutes", out var v) && v.ValueKind == JsonValueKind.Number &&
+                v.TryGetInt64(out var m) && m >= 0
                     ? m : null;
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException) { return null; }

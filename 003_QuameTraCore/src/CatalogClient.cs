@@ -9,7 +9,7 @@ namespace QuameTra.Core;
 /// the in-memory bytes).</summary>
 public sealed record CatalogSnapshot(
     CatalogDocument Catalog,
-    AnnouncementsDocument Announcements,
+    AnnouncementsDocument? Announcements,
     // True when this came off disk because the network did not: the offline
     // view still has something to show.
     bool FromCache,

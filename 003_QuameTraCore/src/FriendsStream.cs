@@ -63,11 +63,10 @@ public sealed class FriendsStream
             onConnected(false);
             if (ct.IsCancellationRequested)
                 return;
-            // A connection that delivered at least one line restarts from the short wait, yet the
-            // doubled backoff below still grows, so repeated drops after data keep waiting one
-            // second.
+            // A connection that delivered at least one line restarts from the short wait, and the
+            // backoff doubles from there, so repeated drops after data keep waiting one second.
             await _delay(fed ? FirstBackoff : backoff, ct);
-            backoff = NextBackoff(backoff);
+            backoff = NextBackoff(fed ? FirstBackoff : backoff);
         }
     }
 

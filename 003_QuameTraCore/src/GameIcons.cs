@@ -102,10 +102,9 @@ public sealed class GameIcons
                 {
                     using var timeout = new CancellationTokenSource(hn ?? HttpDocuments.Deadline);
                     var downloaded = await HttpDocuments.GetCappedAsync(hj, new Uri(url), timeout.Token, MaxIconBytes);
-                    // A fresh download must be a PNG, while revalidation and cached reads also
-                    // accept JPEG.
-                    if (!IsPng(downloaded))
-                        throw new HttpRequestException(url + ": not a PNG");
+                    // A fresh download must be a PNG or JPEG, as revalidation and cached reads accept.
+                    if (!IsImage(downloaded))
+                        throw new HttpRequestException(url + ": not an image");
                     Store(path, downloaded, null);
                     return downloaded;
                 }, CancellationToken.None);

@@ -12,9 +12,11 @@ public class CentralTests
     sealed class MemorySecrets : ISecretStore
     {
         public Dictionary<string, string> Values { get; } = [];
+        /// <summary>When set, the keychain refuses every write and delete.</summary>
+        public bool Refuses { get; set; }
         public string? Read(string name) => Values.GetValueOrDefault(name);
-        public void Write(string name, string secret) => Values[name] = secret;
-        public void Delete(string name) => Values.Remove(name);
+        public void Write(string name, string secret) => Values[Refuses ? throw new IOException("keychain") : name] = secret;
+        public void Delete(string name) => Values.Remove(Refuses ? throw new IOException("keychain") : name);
     }
 
     static CentralAuth Auth(World w, MemorySecrets secrets, Func<DateTimeOffset>? clock = null, HttpClient? http = null) =>
@@ -80,6 +82,20 @@ public class CentralTests
         Assert.Equal(HttpStatusCode.BadRequest, reuse.StatusCode);
         Assert.Null(await session.MeAsync(ct));
         Assert.Equal(AuthProblem.SignedOut, session.LastProblem);
+
+        // A sign-out the keychain refuses keeps the unsaved refresh token, so a later one still ends it.
+        var keychain = new MemorySecrets { Refuses = true };
+        var held = Auth(w, keychain, () => now);
+        Assert.NotNull(await held.SignInWithPasswordAsync("ana", "password-1", ct));
+        var unsaved = held.KnownSecrets().Last();
+        await Assert.ThrowsAsync<IOException>(() => held.SignOutAsync(ct));
+        Assert.True(held.HasStoredSession);
+        keychain.Refuses = false;
+        Assert.True(await held.SignOutAsync(ct));
+        Assert.Equal(AuthProblem.SignedOut, held.LastProblem);
+        var ended = await w.Http.PostAsync(new Uri(CentralUrls.Production, "oauth/token"), new FormUrlEncodedContent(
+            new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = unsaved }));
+        Assert.Equal(HttpStatusCode.BadRequest, ended.StatusCode);
     }
 
     [Fact]

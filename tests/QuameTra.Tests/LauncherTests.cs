@@ -188,6 +188,7 @@ public class LauncherTests
         var game = World.Game.Id;
         var record = await w.InstallAsync("1.0.0", 1, ("Festa.exe", "echo"), ("tools/night.sh", """
             if [ "$1" = quick ]; then echo '{"gameMinutes": 3}' > "$QUAMETRA_RESULT_FILE"; exit 0; fi
+            if [ "$1" = text ]; then echo '{"gameMinutes": "4"}' > "$QUAMETRA_RESULT_FILE"; exit 5; fi
             while [ ! -f "$QUAMETRA_STOP_FILE" ]; do sleep 0.05; done
             echo '{"gameMinutes": 7}' > "$QUAMETRA_RESULT_FILE"; exit 3
             """));
@@ -223,6 +224,9 @@ public class LauncherTests
         var stopped = await Ended(3);
         Assert.Equal((true, 7L), (stopped.Asked, stopped.GameMinutes));
         Assert.False(runs.Spent(game, window));
+        Plan("\"text\"");
+        Assert.True(runs.Start(game, BackgroundRuns.Read(planPath, record)!, window));
+        Assert.Null((await Ended(5)).GameMinutes);
 
         File.WriteAllText(planPath, """{"exe": "/bin/sh"}""");
         Assert.Null(BackgroundRuns.Read(planPath, record));

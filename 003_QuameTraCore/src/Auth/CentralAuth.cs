@@ -440,11 +440,11 @@ public sealed class CentralAuth
             // this one could have set it after the clear outside.
             _current = null;
             string? refresh = StoredRefresh();
-            _unsavedRefresh = null;
             // The keychain entry is deleted before the revoke is attempted. If the delete throws,
             // done stays false and the refresh token is kept, so sign-out reports a failure
             // instead of claiming it succeeded.
             _secrets.Delete(SecretName);
+            _unsavedRefresh = null;
             // Forget first: once the keychain write succeeds this machine is signed out, and must say so.
             done = true;
             LastProblem = AuthProblem.SignedOut;
