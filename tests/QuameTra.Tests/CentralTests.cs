@@ -77,9 +77,9 @@ public class CentralTests
         revokeFails = false;
         await session.RetryPendingRevokesAsync(ct);
         Assert.Null(secrets.Read(CentralAuth.PendingRevokeName));
-        var reuse = await w.Http.PostAsync(new Uri(CentralUrls.Production, "oauth/token"), new FormUrlEncodedContent(
-            new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = spent }));
-        Assert.Equal(HttpStatusCode.BadRequest, reuse.StatusCode);
+        async Task<HttpStatusCode> Reuse(string refresh) => (await w.Http.PostAsync(new Uri(CentralUrls.Production, "oauth/token"),
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = refresh }))).StatusCode;
+        Assert.Equal(HttpStatusCode.BadRequest, await Reuse(spent));
         Assert.Null(await session.MeAsync(ct));
         Assert.Equal(AuthProblem.SignedOut, session.LastProblem);
 
@@ -93,9 +93,7 @@ public class CentralTests
         keychain.Refuses = false;
         Assert.True(await held.SignOutAsync(ct));
         Assert.Equal(AuthProblem.SignedOut, held.LastProblem);
-        var ended = await w.Http.PostAsync(new Uri(CentralUrls.Production, "oauth/token"), new FormUrlEncodedContent(
-            new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = unsaved }));
-        Assert.Equal(HttpStatusCode.BadRequest, ended.StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, await Reuse(unsaved));
     }
 
     [Fact]
