@@ -102,7 +102,7 @@ public static class DocumentRules {
     /// rejects, a kind outside <see cref="Kinds"/>, and, unless <paramref name="newKinds"/> is set,
     /// a kind outside <see cref="FirstKinds"/>.</summary>
     public static string? PublishProblem(AnnouncementsDocument a, bool newKinds = false) {
-        if (Problem(a) is { } base_) return base_;
+        if (Problem(a) is { } problem) return problem;
         // An unknown kind is refused even with newKinds set; the flag only widens FirstKinds to
         // Kinds.
         if (a.Items.FirstOrDefault(i => !Kinds.Contains(i.Kind)) is { } unknown) return unknown.Id + ": kind";
