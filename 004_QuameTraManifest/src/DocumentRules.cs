@@ -15,16 +15,16 @@ public static class DocumentRules {
                                                 g.Links is null || (g.Site is not null && g.Site.DownloadRoot is null))) return "missing field";
         // Ids are compared ordinally here but matched by pattern below; "A" and "a" count as
         // distinct at this step.
-        if (c.Games.Select(g => g.Id!).Distinct(StringComparer.Ordinal).Count() != c.Games.Count) return "duplicate game id";
+        if (c.Games.Select(g => g.Id).Distinct(StringComparer.Ordinal).Count() != c.Games.Count) return "duplicate game id";
         foreach (var g in c.Games) {
-            if (!Ids.Game.IsMatch(g.Id!)) return "game id " + g.Id;
+            if (!Ids.Game.IsMatch(g.Id)) return "game id " + g.Id;
             // Install must be one of these two values exactly; any other value, including a
             // differently cased one, fails.
             if (g.Install is not ("open" or "entitlement")) return g.Id + ": install";
             // A game needs at least one way to be obtained, the site download or Steam.
             if (g.Site is null && g.Steam is null) return g.Id + ": no channel";
             if (g.Site is not null && !CatalogPolicy.IsAllowedHttps(g.Site.DownloadRoot, policy.DownloadHosts)) return g.Id + ": download root";
-            if (g.Links!.Site is not null && !CatalogPolicy.IsAllowedHttps(g.Links.Site, policy.PageHosts)) return g.Id + ": site link";
+            if (g.Links.Site is not null && !CatalogPolicy.IsAllowedHttps(g.Links.Site, policy.PageHosts)) return g.Id + ": site link";
             if (g.Links.Shop is not null && !CatalogPolicy.IsAllowedHttps(g.Links.Shop, policy.PageHosts)) return g.Id + ": shop link";
             if (g.Icon is not null && !CatalogPolicy.IsAllowedHttps(g.Icon, policy.PageHosts)) return g.Id + ": icon";
             if (g.Hero is not null && !CatalogPolicy.IsAllowedHttps(g.Hero, policy.PageHosts)) return g.Id + ": hero";

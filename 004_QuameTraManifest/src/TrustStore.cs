@@ -101,7 +101,7 @@ public sealed class TrustStore
         var env = Envelopes.Parse(keysEnvelope);
         if (env is null || !TryOpen(env, DocType.Keys, out var raw)) return null;
         KeyList list;
-        try { list = HJson.Deserialize<KeyList>(raw)!; }
+        try { list = HJson.Deserialize<KeyList>(raw); }
         catch (System.Text.Json.JsonException) { return null; }
         // The sequence must strictly increase; replaying the current list or an older one is
         // refused.
