@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace QuameTra.Patch;
 
-/// <summary>Finds where the blocks of a target signature occur in an old file (§9.2).</summary>
+/// <summary>Finds where the blocks of a target signature occur in an old file.</summary>
 public static class BlockMatcher
 {
     // the buffer holds 16 blocks: 1 MiB at the default 64 KiB block size
@@ -16,7 +16,7 @@ public static class BlockMatcher
     /// <summary>Slides a rolling checksum over <paramref name="old"/> and records where each target
     /// block's bytes occur. Strong hashes (SHA-256) confirm every weak-sum hit; a confirmed match
     /// removes that block from the index. The final partial target block is not indexed and is
-    /// checked against the end of the old file separately (§9.2).</summary>
+    /// checked against the end of the old file separately.</summary>
     public static MatchResult Match(FileSignature target, Stream old, CancellationToken ct = default)
     {
         // Every offset starts at -1, the "not found" marker that MatchResult.Missing reads.

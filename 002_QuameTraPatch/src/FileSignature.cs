@@ -3,7 +3,7 @@ namespace QuameTra.Patch;
 /// <summary>Weak and strong checksums of one fixed-size block.</summary>
 public sealed record BlockHash(uint Weak, byte[] Strong);
 
-/// <summary>Block signature of one file version (§9.1).</summary>
+/// <summary>Block signature of one file version.</summary>
 /// <param name="BlockSize">Bytes per block.</param>
 /// <param name="Length">Length of the file in bytes.</param>
 /// <param name="Blocks">One hash per block, in order; the last block is usually partial.</param>

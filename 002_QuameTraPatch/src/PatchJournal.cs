@@ -5,7 +5,7 @@ using System.Threading;
 /// <summary>
 /// A crash-safe record of which blocks of an in-flight update are already
 /// in the part file, so an interrupted update resumes rather than restarting.
-/// This is the #3659 partial-progress story for the delta path: a multi-GB
+/// This is the partial-progress story for the delta path: a multi-GB
 /// patch must survive a reboot mid-download, yet the gate refuses to ship an
 /// image with holes — so the truth about "what is here" lives outside the
 /// image, in this file.

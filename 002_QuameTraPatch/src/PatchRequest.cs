@@ -1,6 +1,6 @@
 namespace QuameTra.Patch;
 
-/// <summary>Inputs for patching one file (§9.6).</summary>
+/// <summary>Inputs for patching one file.</summary>
 /// <param name="Source">Location of the target file.</param>
 /// <param name="Target">Signature of the version to produce.</param>
 /// <param name="ExpectedSha256">SHA-256 of the target bytes.</param>

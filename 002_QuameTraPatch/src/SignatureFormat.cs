@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace QuameTra.Patch;
 
-/// <summary>Builds and (de)serializes <c>.sig</c> sidecars (§9.4).</summary>
+/// <summary>Builds and (de)serializes <c>.sig</c> sidecars.</summary>
 public static class SignatureFormat
 {
     /// <summary>Block size used when none is given.</summary>
@@ -59,7 +59,7 @@ public static class SignatureFormat
         return new FileSignature(blockSize, length, blocks);
     }
 
-    /// <summary>Serializes a signature; the exact inverse of <see cref="Read"/> (§9.4).</summary>
+    /// <summary>Serializes a signature; the exact inverse of <see cref="Read"/>.</summary>
     public static void Write(FileSignature s, Stream output)
     {
         Span<byte> header = stackalloc byte[HeaderBytes];

@@ -4,9 +4,8 @@ using System.Diagnostics;
 using System.Threading;
 
 /// <summary>
-/// A simple byte-rate limiter so the background updater stays non-agressive:
-/// wave #3670's degradation contract asks that a long download never saturates
-/// the user's own connection. Cancellation, resume and the end-to-end hash
+/// A simple byte-rate limiter so the background updater stays non-aggressive:
+/// a long download never saturates the user's own connection. Cancellation, resume and the end-to-end hash
 /// gate are unaffected — only the rate at which bytes arrive changes.
 /// </summary>
 public sealed class Throttle(long? bytesPerSecond)
