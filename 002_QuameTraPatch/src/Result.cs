@@ -1,15 +1,15 @@
 namespace QuameTra.Patch;
 
-/// <summary>Размер и режим завершившегося патч-обновления.</summary>
-/// <param name="BytesDownloaded">Сетевые байты за этот прогон.</param>
-/// <param name="BytesReused">Байты, переиспользованные через Range.</param>
-/// <param name="UsedWholeFile">True — был триггер whole-download.</param>
-/// <param name="Resumed">True — продолжили `.partial` или `staging/`.</param>
+/// <summary>Size and mode of a finished patch update.</summary>
+/// <param name="BytesDownloaded">Bytes fetched over the network in this run.</param>
+/// <param name="BytesReused">Bytes taken from the old file instead of downloaded.</param>
+/// <param name="UsedWholeFile">True when the whole-file download was used.</param>
+/// <param name="Resumed">True when an interrupted attempt was continued.</param>
 public sealed record PatchResult(
     long BytesDownloaded,
     long BytesReused,
     bool UsedWholeFile,
     bool Resumed);
 
-/// <summary>Периодический прогресс патчера.</summary>
+/// <summary>Periodic progress of the patcher.</summary>
 public sealed record PatchProgress(long BytesDone, long BytesTotal, long BytesDownloaded);
