@@ -23,12 +23,12 @@ public sealed class PatchEngine
     internal Action? AfterScan { get; set; }
 
     private readonly HttpClient _http;
-    private readonly PatchOptions _o;
+    private readonly PatchOptions _options;
 
     public PatchEngine(HttpClient http, PatchOptions? options = null)
     {
         _http = http;
-        _o = options ?? new PatchOptions();
+        _options = options ?? new PatchOptions();
     }
 
     /// <summary>
@@ -70,14 +70,14 @@ public sealed class PatchEngine
         journal.Save();
 
         var missing = Enumerable.Range(0, r.Target.BlockCount).Where(b => !journal.IsDone(b));
-        var ranges = RangePlanner.Plan(r.Target, missing, _o.MaxRangeBytes);
+        var ranges = RangePlanner.Plan(r.Target, missing, _options.MaxRangeBytes);
 
         var downloaded = 0L;
         // Progress starts from everything not planned for download, i.e. reused blocks and blocks
         // kept from a resumed attempt.
         var done = r.Target.Length - ranges.Sum(x => x.Length);
-        var throttle = new Throttle(_o.BytesPerSecond);
-        using var gate = new SemaphoreSlim(_o.MaxParallel);
+        var throttle = new Throttle(_options.BytesPerSecond);
+        using var gate = new SemaphoreSlim(_options.MaxParallel);
 
         // One refused range is enough: the rest are cancelled and the whole file is downloaded
         // one more time.
@@ -196,23 +196,23 @@ public sealed class PatchEngine
         if (announced is { } announcedBytes && announcedBytes != remaining)
             throw new PatchVerificationException($"{source} announces {announcedBytes} bytes, the manifest expects {remaining}");
 
-        var throttle = new Throttle(_o.BytesPerSecond);
+        var throttle = new Throttle(_options.BytesPerSecond);
         long read = 0;
         var tooLong = false;
 
         await using var sink = new FileStream(tempPath, continuing ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None);
         await using var stream = await resp.Content.ReadAsStreamAsync(ct);
         {
-            var onBlock = new byte[CopyChunk];
+            var buffer = new byte[CopyChunk];
             for (; ; )
             {
-                var n = await stream.ReadAsync(onBlock, ct);
+                var n = await stream.ReadAsync(buffer, ct);
                 if (n == 0) break;
                 // A body longer than the segment means a range the server invented, not one we asked for.
                 if (read + n > remaining) { tooLong = true; break; }
 
                 await throttle.WaitAsync(n, ct);
-                await sink.WriteAsync(onBlock.AsMemory(0, n), ct);
+                await sink.WriteAsync(buffer.AsMemory(0, n), ct);
                 read += n;
                 progress?.Report(new PatchProgress(have + read, length, read));
             }
@@ -262,7 +262,7 @@ public sealed class PatchEngine
 
     public static byte[] Sha256Of(string path)
     {
-        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 64 * 1024,
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: CopyChunk,
             FileOptions.SequentialScan);
         return SHA256.HashData(fs);
     }
@@ -370,7 +370,7 @@ public sealed class PatchEngine
 
             // RangeRetries counts retries after the first attempt, so RangeRetries = 2 allows
             // three downloads of the range.
-            if (attempt >= _o.RangeRetries)
+            if (attempt >= _options.RangeRetries)
                 throw new PatchVerificationException($"block {bad} of {r.Source} keeps arriving corrupted");
         }
     }
