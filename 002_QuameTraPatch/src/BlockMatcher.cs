@@ -148,7 +148,7 @@ public static class BlockMatcher
         long[] offsets
     )
     {
-        Span<byte> strong = stackalloc byte[32];
+        Span<byte> strong = stackalloc byte[SHA256.HashSizeInBytes];
         SHA256.HashData(window, strong);
         var hit = false;
         // Walks backwards so RemoveAt does not shift indices that are still to be visited; blocks

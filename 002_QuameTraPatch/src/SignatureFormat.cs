@@ -27,7 +27,7 @@ public static class SignatureFormat
     /// <summary>
     /// Each entry holds a 4-byte weak sum and a 32-byte SHA-256.
     /// </summary>
-    private const int EntryBytes = 4 + 32;
+    private const int EntryBytes = 4 + SHA256.HashSizeInBytes;
     private const int InitialCapacity = 4096;
 
     private static ReadOnlySpan<byte> Magic => "HSIG"u8;
@@ -74,7 +74,7 @@ public static class SignatureFormat
         foreach (var block in s.Blocks)
         {
             BinaryPrimitives.WriteUInt32LittleEndian(entry, block.Weak);
-            ((ReadOnlySpan<byte>)block.Strong).CopyTo(entry[4..]);
+            block.Strong.CopyTo(entry[4..]);
             output.Write(entry);
         }
     }
@@ -130,7 +130,7 @@ public static class SignatureFormat
         for (long i = 0; i < count; i++)
         {
             input.ReadExactly(entry);
-            blocks.Add(new BlockHash(BinaryPrimitives.ReadUInt32LittleEndian(entry), entry.AsSpan(4, 32).ToArray()));
+            blocks.Add(new BlockHash(BinaryPrimitives.ReadUInt32LittleEndian(entry), entry.AsSpan(4, SHA256.HashSizeInBytes).ToArray()));
         }
 
         // Also catches extra bytes on unseekable streams, where the length check above is skipped.
