@@ -20,11 +20,11 @@ public sealed class FriendsStream
     public static readonly TimeSpan IdleLimit = TimeSpan.FromSeconds(75);
 
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
-    private readonly CentralAuth hi;
+    private readonly CentralAuth _auth;
 
     public FriendsStream(CentralAuth auth, Func<TimeSpan, CancellationToken, Task>? delay = null)
     {
-        hi = auth;
+        _auth = auth;
         _delay = delay ?? Task.Delay;
     }
 
@@ -46,7 +46,7 @@ public sealed class FriendsStream
             var fed = false;
             // A null response is taken as a failed connect and falls through to the same drop
             // report and backoff as a dropped stream.
-            using var response = await hi.OpenEventsAsync(Path, null, ct);
+            using var response = await _auth.OpenEventsAsync(Path, null, ct);
             if (response is not null)
             {
                 try

@@ -20,21 +20,21 @@ public sealed class GameIcons
     /// <summary>Largest accepted icon, in bytes.</summary>
     public const int MaxIconBytes = 512 * 1024;
 
-    private readonly HttpClient hj;
-    private readonly LauncherPaths hk;
-    private readonly CatalogPolicy hl;
-    private readonly ILauncherLog hm;
-    private readonly TimeSpan? hn;
+    private readonly HttpClient _http;
+    private readonly LauncherPaths _paths;
+    private readonly CatalogPolicy _policy;
+    private readonly ILauncherLog _log;
+    private readonly TimeSpan? _deadline;
     private readonly HashSet<string> _failed;
     private readonly HashSet<string> _fresh;
 
     public GameIcons(HttpClient http, LauncherPaths paths, CatalogPolicy policy, ILauncherLog log, TimeSpan? deadline = null)
     {
-        hj = http;
-        hk = paths;
-        hl = policy;
-        hm = log;
-        hn = deadline;
+        _http = http;
+        _paths = paths;
+        _policy = policy;
+        _log = log;
+        _deadline = deadline;
         _failed = new HashSet<string>(StringComparer.Ordinal);
         _fresh = new HashSet<string>(StringComparer.Ordinal);
         Revalidated = Task.CompletedTask;
@@ -47,7 +47,7 @@ public sealed class GameIcons
     public Task Revalidated { get; private set; }
 
     /// <summary>The cache directory.</summary>
-    public string CacheDir => Path.Combine(hk.State, "icons");
+    public string CacheDir => Path.Combine(_paths.State, "icons");
 
     /// <summary>The cache file an icon at <paramref name="url"/> is (or would be) stored under,
     /// named by the hash of the URL.</summary>
@@ -69,7 +69,7 @@ public sealed class GameIcons
     {
         // URLs the catalog policy doesn't cover are never fetched or cached, and they aren't
         // recorded as failures either.
-        if (!CatalogClient.Covered(url, hl))
+        if (!CatalogClient.Covered(url, _policy))
             return null;
         string path = CachePath(url);
         lock (_failed)
@@ -100,8 +100,8 @@ public sealed class GameIcons
             byte[] body = await Task.Run(
                 async () =>
                 {
-                    using var timeout = new CancellationTokenSource(hn ?? HttpDocuments.Deadline);
-                    var downloaded = await HttpDocuments.GetCappedAsync(hj, new Uri(url), timeout.Token, MaxIconBytes);
+                    using var timeout = new CancellationTokenSource(_deadline ?? HttpDocuments.Deadline);
+                    var downloaded = await HttpDocuments.GetCappedAsync(_http, new Uri(url), timeout.Token, MaxIconBytes);
                     // A fresh download must be a PNG or JPEG, as revalidation and cached reads accept.
                     if (!IsImage(downloaded))
                         throw new HttpRequestException(url + ": not an image");
@@ -127,12 +127,12 @@ public sealed class GameIcons
     {
         try
         {
-            using var timeout = new CancellationTokenSource(hn ?? HttpDocuments.Deadline);
+            using var timeout = new CancellationTokenSource(_deadline ?? HttpDocuments.Deadline);
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             // The cached file's write time stands in for the provider's Last-Modified, since Store
             // copies that header onto the file.
             request.Headers.IfModifiedSince = File.GetLastWriteTimeUtc(cached);
-            using var response = await hj.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
             if (response.StatusCode == HttpStatusCode.NotModified || !response.IsSuccessStatusCode)
                 return;
             // A declared length over the cap is rejected before reading; an undeclared one is
@@ -148,7 +148,7 @@ public sealed class GameIcons
         }
         catch (Exception e) when (e is HttpRequestException or IOException or InvalidOperationException or OperationCanceledException or UnauthorizedAccessException)
         {
-            hm.Warn("icon.revalidate.failed", e);
+            _log.Warn("icon.revalidate.failed", e);
         }
     }
 
@@ -166,7 +166,7 @@ public sealed class GameIcons
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // A cache that won't take the file is a miss next time, not a hard failure.
-            hm.Warn("icon.cache.write.failed", e);
+            _log.Warn("icon.cache.write.failed", e);
         }
     }
 
@@ -190,7 +190,7 @@ public sealed class GameIcons
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            hm.Warn("icon.cache.unreadable", e);
+            _log.Warn("icon.cache.unreadable", e);
             return null;
         }
     }
@@ -201,7 +201,7 @@ public sealed class GameIcons
         // provider recovers.
         lock (_failed)
             _failed.Add(url);
-        hm.Warn(evt, e);
+        _log.Warn(evt, e);
         return null;
     }
 
