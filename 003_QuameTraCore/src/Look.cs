@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 namespace QuameTra.Core;
 
-/// Vybraný avatar a rámeček hráče: jejich ID i adresy obrázků.
+/// The player's chosen avatar and frame: their IDs and image addresses.
 public sealed record LookCard(string AvatarId, string AvatarUrl, string FrameId, string FrameUrl)
 {
     /// <summary>
@@ -13,10 +13,10 @@ public sealed record LookCard(string AvatarId, string AvatarUrl, string FrameId,
         o is null ? None : new LookCard(FriendsList.Str(o, "avatarId"), FriendsList.Str(o, "avatarUrl"), FriendsList.Str(o, "frameId"), FriendsList.Str(o, "frameUrl"));
 }
 
-/// Položka katalogu avatarů a rámečků.
+/// An item of the avatar and frame catalog.
 public sealed record Look(string Id, string Kind, string Unlock, string Small);
 
-/// Vzhled hráče spolu s ID avatarů a rámečků, které si může obléknout.
+/// The player's look, with the IDs of the avatars and frames they may wear.
 public sealed record ProfileState(LookCard Card, IReadOnlySet<string> Wearable)
 {
     /// <summary>

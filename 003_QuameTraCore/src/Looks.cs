@@ -1,7 +1,7 @@
 using System.Text.Json.Nodes;
 namespace QuameTra.Core;
 
-/// Katalog avatarů a rámečků a vzhled hráče, čtené z odpovědí serveru.
+/// The avatar and frame catalog and the player's look, read from the server's answers.
 public static class Looks
 {
     /// <summary>
@@ -9,7 +9,7 @@ public static class Looks
     /// </summary>
     public const string Avatar = "avatar", Frame = "frame";
 
-    /// Avatary a rámečky z odpovědi katalogu, bez vyřazených položek.
+    /// Avatars and frames from the catalog answer, without retired items.
     public static IReadOnlyList<Look> Catalog(JsonObject? answer) =>
         answer?["items"] is not JsonArray items ? [] : [.. items.OfType<JsonObject>()
             .Where(o => (o["retired"] as JsonValue)?.TryGetValue<bool>(out var r) != true || !r)
@@ -18,7 +18,7 @@ public static class Looks
             .Select(o => new Look(FriendsList.Str(o, "id")!, FriendsList.Str(o, "kind")!,
                 FriendsList.Str(o, "unlock") ?? "", FriendsList.Str(o["image"] as JsonObject, "s128") ?? ""))];
 
-    /// Vybraný vzhled a ID obléknutelných avatarů a rámečků.
+    /// The chosen look and the IDs of the wearable avatars and frames.
     public static ProfileState Profile(JsonObject? answer)
     {
         // A missing answer gives the shared empty state rather than a fresh object.
@@ -33,7 +33,7 @@ public static class Looks
         return new ProfileState(LookCard.Of(answer), wearable);
     }
 
-    /// Čím je položka uzavřená, jako textový klíč a jeho argument.
+    /// What an item is locked behind, as a text key and its argument.
     public static (string Key, string? Argument) Lock(string unlock) => unlock switch
     {
         var u when u.StartsWith("level:", StringComparison.Ordinal) =>

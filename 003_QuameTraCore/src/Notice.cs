@@ -2,12 +2,12 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 namespace QuameTra.Core;
 
-/// Oznámení, jak ho vrací server. Data jsou u každého typu jiná, proto se drží
-/// jako uzel JSON.
+/// A notice as the server returns it. The data differ for every type, so they are kept
+/// as a JSON node.
 public sealed record Notice(string Id, string Type, string From, string FromUsername,
     DateTimeOffset At, JsonObject Data, bool Seen, bool Read)
 {
-    /// Typy oznámení, s nimiž klient zachází zvlášť.
+    /// The notice types the client handles on their own.
     public const string FriendRequest = "friend.request", ChatMessage = "chat.message";
 
     public static Notice? Of(JsonObject o)
@@ -24,15 +24,15 @@ public sealed record Notice(string Id, string Type, string From, string FromUser
                 (o["read"] as JsonValue)?.TryGetValue<bool>(out var read) == true && read);
     }
 
-    /// Textový klíč typu oznámení, s tečkami nahrazenými podtržítky.
+    /// The text key of the notice type, with dots replaced by underscores.
     public string TextKey => "notice." + Type.Replace('.', '_');
 }
 
-/// Oznámení v paměti: přijatá, označená jako viděná či přečtená a už ukázaná
-/// jako toast.
+/// Notices in memory: received, marked as seen or read, and already shown
+/// as a toast.
 public sealed class NoticeInbox
 {
-    /// Kolik nejnovějších oznámení paměť drží.
+    /// How many of the newest notices the memory holds.
     public const int Kept = 200;
 
     private readonly List<Notice> _notices = [];
@@ -46,10 +46,10 @@ public sealed class NoticeInbox
     /// </summary>
     public bool Toasts { get; set; } = true;
 
-    /// Identifikátor posledního přijatého oznámení; bez oznámení null.
+    /// The ID of the last notice received; null without notices.
     public string? LastId => _notices.Count == 0 ? null : _notices[^1].Id;
 
-    /// Přijatá oznámení, od nejnovějšího.
+    /// The received notices, newest first.
     public IReadOnlyList<Notice> Newest => [.. _notices.AsEnumerable().Reverse()];
 
     /// <summary>
@@ -57,7 +57,7 @@ public sealed class NoticeInbox
     /// </summary>
     public int Unread => _notices.Count(n => !n.Read);
 
-    /// Oznámení z odpovědi serveru (pole «notices»).
+    /// The notices from the server's answer (the "notices" array).
     public static IReadOnlyList<Notice> Parse(JsonObject? answer)
     {
         if (answer?["notices"] is not JsonArray all)
@@ -68,8 +68,8 @@ public sealed class NoticeInbox
         return [.. all.OfType<JsonObject>().Select(Notice.Of).OfType<Notice>()];
     }
 
-    /// Přidá oznámení na konec, nebo nahradí to se stejným identifikátorem;
-    /// nad Kept zahodí nejstarší.
+    /// Adds notices at the end, or replaces the one with the same ID;
+    /// above Kept it drops the oldest.
     public void Take(IEnumerable<Notice> notices)
     {
         foreach (Notice n in notices)
@@ -87,7 +87,7 @@ public sealed class NoticeInbox
         }
     }
 
-    /// Označí oznámení s danými identifikátory jako viděná, s read i jako přečtená.
+    /// Marks the notices with the given IDs as seen, and with read also as read.
     public void Mark(IEnumerable<string> ids, bool read)
     {
         // Unknown IDs are ignored; with read false, Read keeps its previous value.
@@ -100,8 +100,8 @@ public sealed class NoticeInbox
         }
     }
 
-    /// Neviděná oznámení, která se ještě neukázala jako toast; zprávy od osoby
-    /// s otevřeným chatem se vynechají.
+    /// Unseen notices not yet shown as a toast; messages from the person
+    /// whose chat is open are left out.
     public IReadOnlyList<Notice> ToToast(string? openChat)
     {
         // Materialised before marking, so the returned notices are exactly those newly recorded

@@ -44,8 +44,8 @@ public sealed class SseParser
         }
         if (line[0] == ':') return null;                       // a comment — no payload
         // Only the first colon splits the line, so "data: a:b" yields the value "a:b".
-        var colon = line.IndexOf(':');                         //colon は文字列の中にある「:」の位置番号
-        var field = colon < 0 ? line : line[..colon];          // フィールド名と値を分離
+        var colon = line.IndexOf(':');                         // the position of the first ":" in the line
+        var field = colon < 0 ? line : line[..colon];          // split the field name from the value
         var value = colon < 0 ? "" : line[(colon + 1)..];
         // Exactly one leading space is dropped: "data:  x" keeps " x".
         if(value.StartsWith(' ')) value = value[1..];
