@@ -28,8 +28,7 @@ public static class SwapJournal
     /// <summary>
     /// Tells a test, from the one real finishing loop, which step it is
     /// finishing — so a kill can be simulated at an EXACT step of the test's
-    /// choosing (F22: the journal suite proves the resume logic; the real loop
-    /// is exercised but this makes the seam precise). Null outside a test.
+    /// choosing. Null outside a test.
     /// </summary>
     internal static readonly AsyncLocal<Action<int>> AfterStep = new();
 
@@ -317,7 +316,7 @@ public static class SwapJournal
         }
         if (!Matches(staged, s))
         {
-            // Tampering between verification and the swap (principle 5).
+            // Tampering between verification and the swap.
             throw new SwapConflictException($"{s.Path}: the staged file changed after verification");
         }
         if (Directory.Exists(installed))
@@ -498,7 +497,7 @@ public static class SwapJournal
     /// <summary>A preserved file: user-owned, untouched by the swap. It is
     /// never re-hashed, only checked for the same length and mtime.</summary>
     /// <param name="MtimeUtcTicks">when it was isolated; a player edit since
-    /// that time is told apart from a crash's own file (F22 p7)</param>
+    /// that time is told apart from a crash's own file</param>
     public sealed record KeptFile(string Path, long Size, long MtimeUtcTicks);
 
     /// <summary>The plan: which target record it brings under which paths,
