@@ -17,7 +17,7 @@ public sealed record LauncherPaths(string Root)
     public string TrustFile    => Path.Combine(State, "trust.json");
 
     /// <summary>The launcher under its own name, at the top of the root.</summary>
-    public string RootExe => Path.Combine(Root, "SeltavikGamesLauncher.exe");
+    public string RootExe => Path.Combine(Root, LauncherNames.RootExe);
     public string AppDir(string version) => Path.Combine(Root, "app-" + version);
 
     public string GameState(string game)
@@ -32,7 +32,7 @@ public sealed record LauncherPaths(string Root)
         Path.Combine(libraryRoot, ".quametra-staging", game);
 
     public static LauncherPaths Default(IPlatform p) =>
-        new(Path.Combine(p.LocalAppData, "SeltavikGamesLauncher"));
+        new(Path.Combine(p.LocalAppData, LauncherNames.Folder));
 
     /// <summary>
     /// The running copy's root: the parent of an <c>app-&lt;ver&gt;</c> folder that has a

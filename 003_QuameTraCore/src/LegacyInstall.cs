@@ -88,9 +88,9 @@ public static partial class LegacyInstall
         var ptr = Pointer.Read(legacyRoot);
         if (ptr is not null)
         {
-            var self = Path.Combine(legacyRoot, "app-" + ptr.Current, "SeltavikGamesLauncher.exe");
+            var self = Path.Combine(legacyRoot, "app-" + ptr.Current, LauncherNames.RootExe);
             if (File.Exists(self))
-                File.Copy(self, Path.Combine(legacyRoot, "SeltavikGamesLauncher.exe"), overwrite: true);
+                File.Copy(self, Path.Combine(legacyRoot, LauncherNames.RootExe), overwrite: true);
         }
         // With no window helper this is empty, and the rename is told no windows were released.
         var re = windows?.Leave(legacyRoot) ?? [];
@@ -189,7 +189,7 @@ public static partial class LegacyInstall
         var oldR = legacyRoot.TrimEnd('\\', '/');
         var newR = newRoot.TrimEnd('\\', '/');
         var o1 = Path.Combine(oldR, RootExe);
-        var n1 = Path.Combine(newR, "SeltavikGamesLauncher.exe");
+        var n1 = Path.Combine(newR, LauncherNames.RootExe);
         // The exe is replaced first, so it becomes the new name before the root pass turns it into
         // a plain path under the new root. The lookahead stops "QuameTra.exe.old" matching.
         var replaced = Regex.Replace(value,

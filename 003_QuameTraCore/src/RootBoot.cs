@@ -10,7 +10,7 @@ public sealed partial class RootBoot(
     string root, IAppStarter starter, ILauncherLog log,
     Func<TimeSpan>? elapsed = null, Func<string, bool>? isRunningFrom = null, string appExe = RootBoot.AppExe)
 {
-    public const string AppExe = "SeltavikGamesLauncher.App.exe";
+    public const string AppExe = LauncherNames.AppExe;
 
     private static readonly TimeSpan Poll = TimeSpan.FromMilliseconds(250);
 

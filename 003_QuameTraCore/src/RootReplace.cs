@@ -10,7 +10,7 @@ public static class RootReplace
     /// <summary>Reaps a leftover aside file, and completes a swap staged while this build was still running.</summary>
     public static void TryFinish(string root, ILauncherLog log)
     {
-        var exe = Path.Combine(root, AppExe);
+        var exe = Path.Combine(root, LauncherNames.RootExe);
         var candidate = exe + ".new";
         var old = exe + ".old";
 
@@ -69,13 +69,12 @@ public static class RootReplace
         }
     }
 
-    private const string AppExe = "SeltavikGamesLauncher.exe";
     private const int ReplaceRetries = 3;
 
     private static bool Matches(string root, string? version, string candidate)
     {
         if (version is null) return false;
-        var referenced = Path.Combine(root, "app-" + version, AppExe);
+        var referenced = Path.Combine(root, "app-" + version, LauncherNames.RootExe);
         try
         {
             // An unreadable file counts as no match, so the candidate is then deleted or left

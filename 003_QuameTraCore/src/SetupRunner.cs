@@ -168,8 +168,8 @@ public static class SetupRunner
         }
         Directory.Move(staging, appDir);
 
-        string rootExe = Path.Combine(root, "SeltavikGamesLauncher.exe");
-        string appExe = Path.Combine(appDir, "SeltavikGamesLauncher.exe");
+        string rootExe = Path.Combine(root, LauncherNames.RootExe);
+        string appExe = Path.Combine(appDir, LauncherNames.RootExe);
 
         // The pointer is the switch; the root exe is refreshed afterwards
         var old = Pointer.Read(root);
