@@ -64,7 +64,7 @@ public sealed class Installer
         // The launcher's own marker file is never part of a release:
         // a manifest carrying it could never be installed.
         if (release.Manifest.Files.Any(f =>
-            f.Path.Equals(".quametra-game", StringComparison.OrdinalIgnoreCase)))
+            f.Path.Equals(InstallMarker.FileName, StringComparison.OrdinalIgnoreCase)))
             return InstallOutcome.VerificationFailed;
 
         var installed = store.Get(game.Id);
@@ -453,7 +453,7 @@ public sealed class Installer
             if (LibraryRoots.IsSameOrUnder(other.InstallDir, dir) ||
                 LibraryRoots.IsSameOrUnder(dir, other.InstallDir))
                 return (AdoptionRefusal.OtherInstall, $"inside or around {other.Game}'s install");
-        if (File.Exists(Path.Combine(dir, ".quametra-game")) &&
+        if (File.Exists(Path.Combine(dir, InstallMarker.FileName)) &&
             !InstallMarker.Matches(dir, game.Id))
             return (AdoptionRefusal.OtherGame, "marked as another game's folder");
         // The refusal value is ignored when the problem is null, and Busy is only a placeholder
@@ -562,7 +562,7 @@ public sealed class Installer
                 TryDeleteFile(path);
             progress?.Report((double)++seen / currentTotal);
         }
-        TryDeleteFile(Path.Combine(installDir, ".quametra-game"));
+        TryDeleteFile(Path.Combine(installDir, InstallMarker.FileName));
         if (!Directory.Exists(installDir)) return left;
 
         // Only EMPTY directories are removed: the player may have put a
