@@ -221,8 +221,8 @@ public sealed partial class BackgroundRuns
         // clash. The plan side has already had every QUAMETRA* name removed.
         var env = new Dictionary<string, string>(plan.Environment, StringComparer.OrdinalIgnoreCase)
         {
-            ["QUAMETRA"] = "1",
-            ["QUAMETRA_GAME"] = game,
+            [GameLauncher.EnvLauncher] = "1",
+            [GameLauncher.EnvGame] = game,
             [EnvParent] = Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture),
             [EnvStop] = stop,
             [EnvResult] = result,

@@ -95,7 +95,7 @@ public sealed class GameLauncher {
         var env = new Dictionary<string, string> {
             [EnvLauncher] = "1",
             [EnvGame] = game.Id,
-            ["QUAMETRA_BACKGROUND_PLAN"] = BackgroundRuns.PlanPath(paths, game.Id),
+            [BackgroundRuns.EnvPlan] = BackgroundRuns.PlanPath(paths, game.Id),
         };
         // A start that yields no value counts as a failure; args default to none.
         return platform.StartProcess(exe, [.. args ?? []], env).HasValue
