@@ -112,7 +112,7 @@ public sealed class CatalogClient
     /// past the cap.</summary>
     private async Task<byte[]> Get(string relative, CancellationToken ct)
         => await HttpDocuments.GetCappedAsync(_http, new Uri(_root, relative), ct,
-                                              16L * 1024 * 1024, _deadline);
+                                              Envelopes.MaxBytes, _deadline);
 
     private T? Verified<T>(byte[] bytes) where T : class
     {
