@@ -13,7 +13,7 @@ public static class EmbeddedKeys
     /// <summary>First load with no persisted state: what THIS build was signed to trust,
     /// at its own minimum, nothing revoked. Everything beyond arrives signed.</summary>
     public static TrustStore InitialTrust(
-        IReadOnlyList<TrustedKey>? roots = null, long minKeySequence = 1,
+        IReadOnlyList<TrustedKey>? roots = null, long minKeySequence = MinKeySequence,
         IReadOnlyList<string>? revokedKids = null)
         => new(roots ?? Roots, new TrustState(minKeySequence - 1, [], [.. revokedKids ?? RevokedKids]));
 
@@ -21,7 +21,7 @@ public static class EmbeddedKeys
     /// file, never through a build recompile.</summary>
     public static IReadOnlyList<TrustedKey> Roots { get; } =
         [new TrustedKey("root-1",
-            Convert.FromBase64String("Ts5ukJcRwR5Q+HgGj62+9DIXP7IANEGmK9l1uPqeUgA="))];
+            Convert.FromBase64String(RootKey1))];
 
     /// <summary>
     /// Empty in this build: revocations beyond it arrive through the signed trust file.
