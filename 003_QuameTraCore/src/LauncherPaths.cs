@@ -42,14 +42,14 @@ public sealed record LauncherPaths(string Root)
     public static LauncherPaths ForApp(string appDir, IPlatform p)
     {
         var trimmed = appDir.TrimEnd('\\', '/');
-        var flat    = Path.GetDirectoryName(trimmed);
+        var parent  = Path.GetDirectoryName(trimmed);
         var name    = Path.GetFileName(trimmed);
         // All of these must hold: an "app-" prefix, a valid version after it, and a pointer file
         // in the parent. Otherwise the per-user default root is used.
         if (!(name is not null && name.StartsWith("app-", StringComparison.Ordinal)
               && Ids.IsVersion(name[4..])
-              && flat is not null && File.Exists(Pointer.PathFor(flat))))
+              && parent is not null && File.Exists(Pointer.PathFor(parent))))
             return Default(p);
-        return new LauncherPaths(flat);
+        return new LauncherPaths(parent);
     }
 }

@@ -44,10 +44,10 @@ public static partial class LegacyInstall
     {
         // Trailing separators are trimmed so GetDirectoryName steps up one real folder rather than
         // stripping only the slash.
-        var same = baseDir.TrimEnd('\\', '/');
+        var dir = baseDir.TrimEnd('\\', '/');
         var app  = Path.GetFileName(processPath)
             .Equals(AppExe, StringComparison.OrdinalIgnoreCase);
-        var root = app ? Path.GetDirectoryName(same) ?? same : same;
+        var root = app ? Path.GetDirectoryName(dir) ?? dir : dir;
         return (root, app, IsLegacyRoot(root, p));
     }
 
@@ -93,17 +93,17 @@ public static partial class LegacyInstall
                 File.Copy(self, Path.Combine(legacyRoot, LauncherNames.RootExe), overwrite: true);
         }
         // With no window helper this is empty, and the rename is told no windows were released.
-        var re = windows?.Leave(legacyRoot) ?? [];
-        try { Rename(legacyRoot, newRoot, re.Count > 0); }
+        var released = windows?.Leave(legacyRoot) ?? [];
+        try { Rename(legacyRoot, newRoot, released.Count > 0); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Nothing moved: bring back what was taken, as the windows were before this.
-            windows?.Return(re);
+            windows?.Return(released);
             throw;
         }
         // Windows are returned only after a successful rename, with their paths moved to the new
         // root.
-        windows?.Return([.. re.Select(f => Rewrite(f, legacyRoot, newRoot))]);
+        windows?.Return([.. released.Select(f => Rewrite(f, legacyRoot, newRoot))]);
         return Outcome.Moved;
     }
 
@@ -188,12 +188,12 @@ public static partial class LegacyInstall
     {
         var oldR = legacyRoot.TrimEnd('\\', '/');
         var newR = newRoot.TrimEnd('\\', '/');
-        var o1 = Path.Combine(oldR, RootExe);
-        var n1 = Path.Combine(newR, LauncherNames.RootExe);
+        var oldExe = Path.Combine(oldR, RootExe);
+        var newExe = Path.Combine(newR, LauncherNames.RootExe);
         // The exe is replaced first, so it becomes the new name before the root pass turns it into
         // a plain path under the new root. The lookahead stops "QuameTra.exe.old" matching.
         var replaced = Regex.Replace(value,
-            Regex.Escape(o1) + @"(?![\w.-])", _ => n1, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            Regex.Escape(oldExe) + @"(?![\w.-])", _ => newExe, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         // The root itself only where it ends, so a longer folder name starting with it is left alone.
         return Regex.Replace(replaced,
             Regex.Escape(oldR) + @"(?=$|[\\/""\s,;])", _ => newR,

@@ -17,8 +17,8 @@ public static class PlayerData
             : (@"%LOCALAPPDATA%\", p.LocalAppData);
         // Anything not starting with the roaming token is treated as local; the rest is split on
         // backslashes so each part is combined in turn.
-        var os = dir[abbr.Length..].Split('\\');
-        var combined = Path.GetFullPath(Path.Combine([parent, .. os]));
+        var segments = dir[abbr.Length..].Split('\\');
+        var combined = Path.GetFullPath(Path.Combine([parent, .. segments]));
         var prefix = Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar)
             + Path.DirectorySeparatorChar;
         // The resolved path must be strictly below the parent: a ".." that climbs out, or a path
