@@ -12,8 +12,9 @@ using QuameTra.Core;
 namespace QuameTra.Core.Windows;
 
 /// <summary>
-/// Explorer を使ってフォルダを閉じて戻す。Shell.Application のウィンドウは dynamic で扱う。
-/// 対象フォルダ以下を表示しているウィンドウを親フォルダへ移し、あとで元の場所へ戻す。
+/// Lets Explorer windows go from a folder and brings them back; Shell.Application's windows are
+/// handled as dynamic. Windows showing the folder or anything below it move to its parent, and
+/// later return to where they were.
 /// </summary>
 public sealed class ExplorerWindows : IFolderWindows
 {
@@ -58,8 +59,8 @@ public sealed class ExplorerWindows : IFolderWindows
                 _log.Warn("explorer.leave.failed", ex);
             }
         }
-        // Explorer は閉じ終えたように見えても解放できるのは非同期で、早すぎると
-        // フォルダをまだ掴んだままになる。制限付きで待つ。
+        // Explorer lets go asynchronously even when it looks done, and too early it still holds
+        // the folder, so this waits, within a limit.
         var sw = Stopwatch.StartNew();
         // Polls every 100 ms until each moved window reports the parent, giving up after
         // NavigateWait (3 s); returning before arrival can leave the folder held by a window still
@@ -76,7 +77,7 @@ public sealed class ExplorerWindows : IFolderWindows
         // extra entries on either side are ignored.
         for (var i = 0; i < Math.Min(folders.Count, _left.Count); i++)
         {
-            if (!Directory.Exists(folders[i])) continue;   // 消えていたら戻さない
+            if (!Directory.Exists(folders[i])) continue;   // a folder that is gone is not returned to
             try { ((dynamic)_left[i]).Navigate(folders[i]); }
             catch (Exception ex) when (ex is COMException or RuntimeBinderException)
             {
@@ -111,11 +112,11 @@ public sealed class ExplorerWindows : IFolderWindows
             string? p = ((dynamic)w).Document.Folder.Self.Path;
             return p is not null && Path.IsPathFullyQualified(p)
                 ? Path.GetFullPath(p).TrimEnd('\\', '/')
-                : null;   // 完全修飾でないパスは扱わない
+                : null;   // a path that is not fully qualified is not handled
         }
         catch (Exception ex) when (ex is COMException or RuntimeBinderException or InvalidCastException or ArgumentException)
         {
-            return null;   // 取れないウィンドウは持たないだけの話
+            return null;   // a window whose folder cannot be read is simply not kept
         }
     }
 
